@@ -1,0 +1,104 @@
+using Countersoft.Gemini.Commons.Entity.SLA;
+using Countersoft.Gemini.Extensibility.Events;
+using SLA.Models;
+using System;
+using System.Collections.Generic;
+using Action = Countersoft.Gemini.Commons.Entity.SLA.Action;
+
+namespace SLA.Helpers
+{
+    public class ActionCompiler
+    {
+        public CompiledAction Compile(Action action)
+        {
+            var compiled = new CompiledAction();
+            
+            compiled.Action = action;
+
+            switch (action.Type)
+            {
+                case Action.ActionType.Notification:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(EmailHelper.Email);
+                    break;
+                case Action.ActionType.Field:
+                    //Status, Resolution, Type, Priority, Severity, Resource, Followers, StartDate, DueDate,  SLAId, PercentComplete
+                    if (action.Parameters[0].Equals("Status", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Status);   
+                    }
+                    else if (action.Parameters[0].Equals("Resolution", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Resolution);  
+                    }
+                    else if (action.Parameters[0].Equals("Type", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Type);
+                    }
+                    else if (action.Parameters[0].Equals("Priority", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Priority);
+                    }
+                    else if (action.Parameters[0].Equals("Severity", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Severity);
+                    }
+                    else if (action.Parameters[0].Equals("Resource", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Resource);
+                    }
+                    else if (action.Parameters[0].Equals("Followers", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Followers);
+                    }
+                    else if (action.Parameters[0].Equals("StartDate", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.StartDate);
+                    }
+                    else if (action.Parameters[0].Equals("DueDate", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.DueDate);
+                    }
+                    else if (action.Parameters[0].Equals("SLA", StringComparison.InvariantCultureIgnoreCase) || action.Parameters[0].Equals("SLAId", StringComparison.InvariantCultureIgnoreCase) )
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.SLAId); 
+                    }
+                    else if (action.Parameters[0].Equals("PercentComplete", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.PercentComplete);   
+                    }
+                    else if (action.Parameters[0].Equals("Component", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Component);
+                    }
+                    else if (action.Parameters[0].Equals("Version", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Version);
+                    }
+                    break;
+                case Action.ActionType.CustomField:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.CustomField);
+                    break;
+                case Action.ActionType.SwitchSLA:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.SwitchSLA);
+                    break;
+                case Action.ActionType.PauseClock:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.PauseClock);
+                    break;
+                case Action.ActionType.StopClock:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.StopClock);
+                    break;
+                case Action.ActionType.ResumeClock:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.ResumeClock);
+                    break;
+                case Action.ActionType.ResetClock:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.ResetClock);
+                    break;
+                case Action.ActionType.Veto:
+                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(ActionHelper.Veto);
+                    break;
+            }
+
+            return compiled;
+        }
+    }
+}
