@@ -1,19 +1,13 @@
-using Countersoft.Foundation.Commons.Enums;
 using Countersoft.Foundation.Commons.Extensions;
 using Countersoft.Gemini;
 using Countersoft.Gemini.Commons;
 using Countersoft.Gemini.Commons.Dto;
 using Countersoft.Gemini.Commons.Entity;
 using Countersoft.Gemini.Commons.Entity.Security;
-using Countersoft.Gemini.Commons.Enums;
 using Countersoft.Gemini.Contracts.Caching;
-using Countersoft.Gemini.Contracts.Services;
 using Countersoft.Gemini.Extensibility.Apps;
 using Countersoft.Gemini.Extensibility.Events;
-using Countersoft.Gemini.Extensibility.Jobs;
 using Countersoft.Gemini.Infrastructure;
-using Countersoft.Gemini.Infrastructure.Apps;
-using Countersoft.Gemini.Infrastructure.Jobs;
 using Countersoft.Gemini.Infrastructure.Managers;
 using SLA.Models;
 using System;
@@ -869,7 +863,7 @@ namespace SLA.Helpers
                 }
                 else if (rule.IsSourceType)
                 {
-                    if (!Compare(issue.Entity.OriginatorType, rule.StringValues, rule.Operator))
+                    if (!Compare(issue.Entity.OriginatorType.ToString(), rule.StringValues, rule.Operator))
                     {
                         sLog.Log(rule, $"Source type didn't match using operator {rule.Operator}. Looked for {rule.StringValues.ToDelimited(",")} and found {issue.Entity.OriginatorType}");
 
@@ -1009,7 +1003,7 @@ namespace SLA.Helpers
                 }
                 else if (rule.IsCommentSourceType)
                 {
-                    if (comment == null || !Compare(comment.OriginatorType, rule.StringValues, rule.Operator))
+                    if (comment == null || !Compare(comment.OriginatorType.ToString(), rule.StringValues, rule.Operator))
                     {
                         sLog.Log(rule, $"Comment source type didn't match using operator {rule.Operator}. Looked for {rule.StringValues.ToDelimited(",")} and found {(comment == null ? string.Empty : comment.OriginatorType.ToString())}");
 

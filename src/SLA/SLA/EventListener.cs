@@ -13,6 +13,7 @@ using Countersoft.Gemini.Commons.Entity.SLA;
 using Countersoft.Gemini.Commons.Dto;
 using SLA.Helpers;
 using Action = Countersoft.Gemini.Commons.Entity.SLA.Action;
+using LogService = Countersoft.Gemini.Extensibility.LogService;
 
 namespace SLA
 {
