@@ -15,7 +15,7 @@ using Xunit;
 namespace SLA.Tests
 {
     // Host data as Gemini hands it over: the example's sample data (users, meta, project, SLA, templates),
-    // with each test's own rule sets.
+    // a custom field of each kind, and each test's own rule sets.
     public static class Gemini
     {
         public static T Json<T>(string json) => JsonSerializer.Deserialize<T>(json, HostFile.Options);
@@ -26,6 +26,10 @@ namespace SLA.Tests
             host.Settings.SchedulerDebugMode = false;
             host.RulesActions = Json<List<RulesActions>>(rulesActions);
             host.Issues.Clear();
+            host.CustomFields.AddRange(Json<List<CustomField>>("""
+                [{ "id": 2, "name": "Size", "type": "N" }, { "id": 3, "name": "Due", "type": "D" }, { "id": 4, "name": "Paid", "type": "Y" },
+                 { "id": 5, "name": "Colours", "type": "L", "isList": true }, { "id": 6, "name": "Owners", "type": "U" }]
+                """));
             EmailHelper.Outbox.Clear();
 
             return host;
