@@ -254,8 +254,6 @@ namespace Countersoft.Gemini.Commons.Entity
     {
         public int Id { get; set; }
 
-        public string Name { get; set; }
-
         public List<OrganizationMember> Members { get; set; } = new List<OrganizationMember>();
     }
 

@@ -61,8 +61,6 @@ namespace Countersoft.Gemini.Infrastructure.Managers
     {
         public ItemFilterManager(BaseManager manager)
         {
-            GeminiContext = manager.GeminiContext;
-            UserContext = manager.UserContext;
         }
     }
 

@@ -16,8 +16,6 @@ namespace Countersoft.Gemini.Mailer
         public string Subject { get; set; }
 
         public string Body { get; set; }
-
-        public bool IsHtml { get; set; }
     }
 
     public static class EmailHelper
@@ -27,7 +25,7 @@ namespace Countersoft.Gemini.Mailer
         public static bool Send(GeminiConfiguration config, string subject, string body, string email, string name, bool isHtml, out string error, List<string> attachments)
         {
             error = string.Empty;
-            Outbox.Add(new EmailMessage { To = email, Name = name, Subject = subject, Body = body, IsHtml = isHtml });
+            Outbox.Add(new EmailMessage { To = email, Name = name, Subject = subject, Body = body });
 
             return true;
         }
