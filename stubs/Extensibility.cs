@@ -6,6 +6,7 @@ using Countersoft.Gemini.Contracts;
 
 namespace Countersoft.Gemini.Extensibility.Apps
 {
+    // Gemini reads these to list the app; the app itself reads none of them.
     public enum AppTypeEnum
     {
         Events,
@@ -17,10 +18,7 @@ namespace Countersoft.Gemini.Extensibility.Apps
     {
         public AppTypeAttribute(AppTypeEnum type)
         {
-            Type = type;
         }
-
-        public AppTypeEnum Type { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -28,10 +26,7 @@ namespace Countersoft.Gemini.Extensibility.Apps
     {
         public AppGuidAttribute(string guid)
         {
-            Guid = guid;
         }
-
-        public string Guid { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -39,10 +34,7 @@ namespace Countersoft.Gemini.Extensibility.Apps
     {
         public AppNameAttribute(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -50,10 +42,7 @@ namespace Countersoft.Gemini.Extensibility.Apps
     {
         public AppDescriptionAttribute(string description)
         {
-            Description = description;
         }
-
-        public string Description { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -61,10 +50,7 @@ namespace Countersoft.Gemini.Extensibility.Apps
     {
         public AppKeyAttribute(string key)
         {
-            Key = key;
         }
-
-        public string Key { get; }
     }
 }
 
