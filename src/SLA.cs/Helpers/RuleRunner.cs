@@ -863,7 +863,7 @@ namespace SLA.Helpers
                 }
                 else if (rule.IsSourceType)
                 {
-                    if (!Compare(issue.Entity.OriginatorType.ToString(), rule.StringValues, rule.Operator))
+                    if (!Compare(issue.Entity.OriginatorType, rule.StringValues, rule.Operator))
                     {
                         sLog.Log(rule, $"Source type didn't match using operator {rule.Operator}. Looked for {rule.StringValues.ToDelimited(",")} and found {issue.Entity.OriginatorType}");
 
@@ -1003,7 +1003,7 @@ namespace SLA.Helpers
                 }
                 else if (rule.IsCommentSourceType)
                 {
-                    if (comment == null || !Compare(comment.OriginatorType.ToString(), rule.StringValues, rule.Operator))
+                    if (comment == null || !Compare(comment.OriginatorType, rule.StringValues, rule.Operator))
                     {
                         sLog.Log(rule, $"Comment source type didn't match using operator {rule.Operator}. Looked for {rule.StringValues.ToDelimited(",")} and found {(comment == null ? string.Empty : comment.OriginatorType.ToString())}");
 
