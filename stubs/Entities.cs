@@ -394,9 +394,7 @@ namespace Countersoft.Gemini.Commons.Entity.SLA
             StopClock,
             ResumeClock,
             ResetClock,
-            Veto,
-            // The timer's one-time check calls the field-update action Update.
-            Update = Field
+            Veto
         }
     }
 

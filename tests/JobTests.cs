@@ -184,7 +184,10 @@ namespace SLA.Tests
                    "actions": [ { "type": "Field", "parameters": [ "Priority", "High" ] } ] },
                  { "id": 2, "enabled": false, "onTimer": true,
                    "rules": [ { "field": "priority", "operator": "Equal", "value": "Low" } ],
-                   "actions": [ { "type": "Field", "parameters": [ "Severity", "Major" ] } ] }]
+                   "actions": [ { "type": "Field", "parameters": [ "Severity", "Major" ] } ] },
+                 { "id": 3, "enabled": true, "onTimer": true, "oneTimeAction": true,
+                   "rules": [ { "field": "severity", "operator": "Equal", "value": "Minor" } ],
+                   "actions": [ { "type": "Notification", "parameters": [ "boss@example.com", "1" ] } ] }]
                 """);
             host.Issues.Add(Gemini.Issue("""{ "entity": { "id": 70, "projectId": 1, "priorityId": 1, "severityId": 1 } }"""));
             var manager = host.Load();
@@ -194,7 +197,7 @@ namespace SLA.Tests
             var saved = manager.GetFiltered(new IssuesFilter()).Single();
             Assert.Equal(2, saved.Entity.PriorityId);
             Assert.Equal(1, saved.Entity.SeverityId);
-            Assert.Equal(new[] { 1 }, GeminiApp.GeminiContext().IssueWidgetStore.Get<IssueRuleActionData>(70, AppConstants.AppId, AppConstants.ControlId).Value.ActionsFired);
+            Assert.Equal(new[] { 1, 3 }, GeminiApp.GeminiContext().IssueWidgetStore.Get<IssueRuleActionData>(70, AppConstants.AppId, AppConstants.ControlId).Value.ActionsFired);
         }
 
         [Fact]

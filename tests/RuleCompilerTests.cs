@@ -19,6 +19,7 @@ namespace SLA.Tests
         {
             Gemini.Host().Load();
             GeminiApp.Cache().ProjectLabels.Items.Add(new ProjectLabel { Id = 8, Name = "Customers" });
+            GeminiApp.Cache().Projects.Get(1).LabelId = 8;
             GeminiApp.Cache().ProjectGroups.Items.Add(new ProjectGroup { Id = 1, Name = "Everyone" });
         }
 
@@ -48,7 +49,7 @@ namespace SLA.Tests
             Assert.Null(_filter.Priorities);
             Assert.Equal("1", _filter.Components);
             Assert.Equal("0|1", _filter.Versions);
-            Assert.Equal("8", _filter.Projects);
+            Assert.Equal("1", _filter.Projects);
             Assert.Equal("5|1", _filter.Visibility);
             Assert.Equal("-3|0|4|-3", _filter.Resources);
             Assert.True(_filter.OnlySLAItems);

@@ -139,6 +139,7 @@ namespace SLA.Tests
             Assert.True(Matches(issue, "cf_Colours", "Equal", "Green|Blue"));
             Assert.False(Matches(issue, "cf_Colours", "Equal", "Blu"));
             Assert.True(Matches(issue, "cf_Colours", "Contains", "Blu"));
+            Assert.False(Matches(issue, "cf_Colours", "NotEqual", "Blue"));
             Assert.True(Matches("""{ "entity": { "projectId": 1 }, "customFields": [ { "name": "Colours", "type": "L", "entity": { "customFieldId": 5, "data": "Red" } } ] }""", "cf_Colours", "NotEqual", "Green"));
             Assert.False(Matches("""{ "entity": { "projectId": 1 }, "customFields": [ { "name": "Colours", "type": "L", "entity": { "customFieldId": 5, "data": "Red" } } ] }""", "cf_Colours", "NotEqual", "Red"));
         }

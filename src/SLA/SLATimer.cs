@@ -131,7 +131,7 @@ namespace SLA
                                 log += System.Environment.NewLine + string.Format("Action {0} fired on {1}", ca.Action.Type, ca.Action.Parameters.ToDelimited(","));
                             }
 
-                            if (ra.RulesActions.OneTimeAction && ca.Action.Type == Countersoft.Gemini.Commons.Entity.SLA.Action.ActionType.Update)
+                            if (ra.RulesActions.OneTimeAction && !addOneTime)
                             {
                                 addOneTime = true;
                                 store.Value.ActionsFired.Add(ra.RulesActions.Id);

@@ -344,8 +344,8 @@ namespace SLA.Helpers
                             }
                         }
 
-                        if (!one)
-                            return true;
+                        if (one)
+                            return false;
 
                         break;
 
@@ -382,7 +382,7 @@ namespace SLA.Helpers
                 }
             }
 
-            return false;
+            return o == CompiledRule.OperatorType.NotEqual;
         }
 
         bool Compare(IssueOriginatorType leftValue, List<string> rightValues, CompiledRule.OperatorType o)

@@ -357,7 +357,7 @@ namespace SLA.Helpers
 				compiled.IntValues.AddRange(GetProjectLabels(rule.Value));
 				if (compiled.Operator == CompiledRule.OperatorType.Contains || compiled.Operator == CompiledRule.OperatorType.Equal)
 				{
-					compiled.Filter.Projects = compiled.IntValues.ToDelimited("|");
+					compiled.Filter.Projects = GeminiApp.Cache().Projects.FindAll(p => compiled.IntValues.Contains(p.LabelId.GetValueOrDefault())).Select(p => p.Id).ToDelimited("|");
 					//populate the filter
 					filter.Projects = compiled.Filter.Projects;
 				}
