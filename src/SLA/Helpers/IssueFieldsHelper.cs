@@ -254,7 +254,7 @@ namespace SLA.Helpers
                 if (user == null)
                 {
                     GeminiApp.LogException("Rules and Actions", string.Format("Couldn't find resource: {0} for action!", parameters[i]));
-                    return false;
+                    return add;
                 }
                 var resource = user.Id;
 
@@ -314,7 +314,7 @@ namespace SLA.Helpers
                 if (user == null)
                 {
                     GeminiApp.LogException("Rules and Actions", string.Format("Couldn't find follower: {0} for action!", parameters[i]));
-                    return false;
+                    return add;
                 }
 
                 var follower = user.Id;
@@ -437,7 +437,7 @@ namespace SLA.Helpers
                 args.Issue.SLATimeLeftMinutes = args.Issue.SLA.Time;
             }
 
-            return true;
+            return args.Issue.SLA != null;
         }
 
     }
