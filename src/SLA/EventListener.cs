@@ -19,7 +19,7 @@ namespace SLA
 {
     [AppName("SLA")]
     [AppDescription("Rules, Actions and SLA")]
-    [AppGuid("8D21A3D3-A1CB-429C-84A8-1A238EE967E3")]
+    [AppGuid(AppConstants.AppId)]
     [AppKey("SLA")]
     [AppType(AppTypeEnum.Events)]
     public class EventListener : AbstractIssueListener

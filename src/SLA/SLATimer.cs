@@ -20,7 +20,7 @@ using GeminiApp = Countersoft.Gemini.GeminiApp;
 
 namespace SLA
 {
-    [AppType(AppTypeEnum.Other), AppGuid("8D21A3D3-A1CB-429C-84A8-1A238EE967E3"), AppName("SLA"), AppDescription("Rules, Actions and SLA")]
+    [AppType(AppTypeEnum.Other), AppGuid(AppConstants.AppId), AppName("SLA"), AppDescription("Rules, Actions and SLA")]
     public class SLATimer : TimerJob
     {
         public override bool Run(IssueManager issueManager)
@@ -94,7 +94,7 @@ namespace SLA
                     bool runActions = false;
                     bool addOneTime = false;
 
-                    var store = issueManager.GeminiContext.IssueWidgetStore.Get<IssueRuleActionData>(issue.Id, "8D21A3D3-A1CB-429C-84A8-1A238EE967E3", "B14CF458-673A-41B4-BD80-A9E71DFA9270");
+                    var store = issueManager.GeminiContext.IssueWidgetStore.Get<IssueRuleActionData>(issue.Id, AppConstants.AppId, AppConstants.ControlId);
 
                     if (ra.RulesActions.OneTimeAction)
                     {
@@ -106,8 +106,8 @@ namespace SLA
                         {
                             store = new IssueWidgetData<IssueRuleActionData>();
                             store.IssueId = issue.Id;
-                            store.AppId = "8D21A3D3-A1CB-429C-84A8-1A238EE967E3";
-                            store.ControlId = "B14CF458-673A-41B4-BD80-A9E71DFA9270";
+                            store.AppId = AppConstants.AppId;
+                            store.ControlId = AppConstants.ControlId;
                             store.Value = new IssueRuleActionData();
                         }
                     }
@@ -170,7 +170,7 @@ namespace SLA
             SLAConfig cfg = AppCache.Instance.Config;
             cfg.Schedule = schedule;
 
-            dataStore.Save("8D21A3D3-A1CB-429C-84A8-1A238EE967E3", cfg);
+            dataStore.Save(AppConstants.AppId, cfg);
         }
 
         private static void Log(CompiledRulesActions rule, string log)
