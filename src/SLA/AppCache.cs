@@ -39,7 +39,7 @@ namespace SLA
                 _lastCompiledRulesActionsSLA = context.SLA.LastRefreshUTC;
                 var compiled = new List<CompiledRulesActions>(temp.Count);
                 var compiler = new RuleCompiler();
-                var compiler2 = new ActionCompiler();
+                var actionCompiler = new ActionCompiler();
 
                 foreach (var x in temp)
                 {
@@ -54,7 +54,7 @@ namespace SLA
 
                     foreach (var rule in x.Actions)
                     {
-                        compiledRule.CompiledActions.Add(compiler2.Compile(rule));
+                        compiledRule.CompiledActions.Add(actionCompiler.Compile(rule));
                     }
 
                     compiled.Add(compiledRule);

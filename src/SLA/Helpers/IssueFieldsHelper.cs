@@ -363,10 +363,10 @@ namespace SLA.Helpers
 
                         break;
                     case "N":
-                        var int_value = parameters[1].ToInt();
-                        if (customField.Entity.NumericData != int_value)
+                        var intValue = parameters[1].ToInt();
+                        if (customField.Entity.NumericData != intValue)
                         {
-                            customField.Entity.NumericData = int_value;
+                            customField.Entity.NumericData = intValue;
                         }
                         else
                             return false;

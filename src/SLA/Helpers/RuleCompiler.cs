@@ -309,7 +309,7 @@ namespace SLA.Helpers
 			}
 			else if (rule.Field.Equals("resolution", StringComparison.InvariantCultureIgnoreCase))
 			{
-				compiled.IsResultion = true;
+				compiled.IsResolution = true;
 				compiled.IntValues.AddRange(GetMeta(rule.Value, GeminiApp.Cache().Meta.ResolutionGet()));
 				if (compiled.Operator == CompiledRule.OperatorType.Contains || compiled.Operator == CompiledRule.OperatorType.Equal)
 				{

@@ -685,7 +685,7 @@ namespace SLA.Helpers
                         sLog.Log(rule, $"Project Label matched using operator {rule.Operator}. Looked for {rule.IntValues.ToDelimited(",")} and found {issue.Project.LabelId.GetValueOrDefault()}");
                     }
                 }
-                else if (rule.IsResultion)
+                else if (rule.IsResolution)
                 {
                     if (!Compare(issue.Entity.ResolutionId, rule.IntValues, rule.Operator))
                     {

@@ -23,7 +23,7 @@ namespace SLA.Models
 
         public bool IsStatus;
 
-        public bool IsResultion;
+        public bool IsResolution;
 
         public bool IsPriority;
 
