@@ -1,8 +1,6 @@
 using Countersoft.Gemini.Commons.Entity.SLA;
-using Countersoft.Gemini.Extensibility.Events;
 using SLA.Models;
 using System;
-using System.Collections.Generic;
 using Action = Countersoft.Gemini.Commons.Entity.SLA.Action;
 
 namespace SLA.Helpers
@@ -18,83 +16,83 @@ namespace SLA.Helpers
             switch (action.Type)
             {
                 case Action.ActionType.Notification:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(EmailHelper.Email);
+                    compiled.Func = EmailHelper.Email;
                     break;
                 case Action.ActionType.Field:
                     //Status, Resolution, Type, Priority, Severity, Resource, Followers, StartDate, DueDate,  SLAId, PercentComplete
                     if (action.Parameters[0].Equals("Status", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Status);   
+                        compiled.Func = IssueFieldsHelper.Status;   
                     }
                     else if (action.Parameters[0].Equals("Resolution", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Resolution);  
+                        compiled.Func = IssueFieldsHelper.Resolution;  
                     }
                     else if (action.Parameters[0].Equals("Type", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Type);
+                        compiled.Func = IssueFieldsHelper.Type;
                     }
                     else if (action.Parameters[0].Equals("Priority", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Priority);
+                        compiled.Func = IssueFieldsHelper.Priority;
                     }
                     else if (action.Parameters[0].Equals("Severity", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Severity);
+                        compiled.Func = IssueFieldsHelper.Severity;
                     }
                     else if (action.Parameters[0].Equals("Resource", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Resource);
+                        compiled.Func = IssueFieldsHelper.Resource;
                     }
                     else if (action.Parameters[0].Equals("Followers", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Followers);
+                        compiled.Func = IssueFieldsHelper.Followers;
                     }
                     else if (action.Parameters[0].Equals("StartDate", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.StartDate);
+                        compiled.Func = IssueFieldsHelper.StartDate;
                     }
                     else if (action.Parameters[0].Equals("DueDate", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.DueDate);
+                        compiled.Func = IssueFieldsHelper.DueDate;
                     }
                     else if (action.Parameters[0].Equals("SLA", StringComparison.InvariantCultureIgnoreCase) || action.Parameters[0].Equals("SLAId", StringComparison.InvariantCultureIgnoreCase) )
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.SLAId); 
+                        compiled.Func = IssueFieldsHelper.SLAId; 
                     }
                     else if (action.Parameters[0].Equals("PercentComplete", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.PercentComplete);   
+                        compiled.Func = IssueFieldsHelper.PercentComplete;   
                     }
                     else if (action.Parameters[0].Equals("Component", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Component);
+                        compiled.Func = IssueFieldsHelper.Component;
                     }
                     else if (action.Parameters[0].Equals("Version", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.Version);
+                        compiled.Func = IssueFieldsHelper.Version;
                     }
                     break;
                 case Action.ActionType.CustomField:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.CustomField);
+                    compiled.Func = IssueFieldsHelper.CustomField;
                     break;
                 case Action.ActionType.SwitchSLA:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.SwitchSLA);
+                    compiled.Func = IssueFieldsHelper.SwitchSLA;
                     break;
                 case Action.ActionType.PauseClock:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.PauseClock);
+                    compiled.Func = IssueFieldsHelper.PauseClock;
                     break;
                 case Action.ActionType.StopClock:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.StopClock);
+                    compiled.Func = IssueFieldsHelper.StopClock;
                     break;
                 case Action.ActionType.ResumeClock:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.ResumeClock);
+                    compiled.Func = IssueFieldsHelper.ResumeClock;
                     break;
                 case Action.ActionType.ResetClock:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(IssueFieldsHelper.ResetClock);
+                    compiled.Func = IssueFieldsHelper.ResetClock;
                     break;
                 case Action.ActionType.Veto:
-                    compiled.Func = new Func<IssueDtoEventArgs, List<string>, bool>(ActionHelper.Veto);
+                    compiled.Func = ActionHelper.Veto;
                     break;
             }
 

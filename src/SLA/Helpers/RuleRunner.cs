@@ -404,17 +404,17 @@ namespace SLA.Helpers
                     return !(finalValues.Contains(leftValue));
 
                 case CompiledRule.OperatorType.GreaterThan:
-                    return (int)leftValue > (int)finalValues[0];
+                    return leftValue > finalValues[0];
 
                 case CompiledRule.OperatorType.GreaterThanOrEqual:
-                    return (int)leftValue >= (int)finalValues[0];
+                    return leftValue >= finalValues[0];
 
                 case CompiledRule.OperatorType.LessThan:
-                    return (int)leftValue < (int)finalValues[0];
+                    return leftValue < finalValues[0];
 
 
                 case CompiledRule.OperatorType.LessThanOrEqual:
-                    return (int)leftValue <= (int)finalValues[0];
+                    return leftValue <= finalValues[0];
 
                 default:
                     return false;
